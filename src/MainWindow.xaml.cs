@@ -43,7 +43,7 @@ namespace xtr_flash_updater
             {
                 return string.Empty;
             }
-            return (string)comPortComboBox.Items[0];
+            return (string)comPortComboBox.SelectedItem;
         }
 
         public UInt16 GetBaudRate()
@@ -58,6 +58,8 @@ namespace xtr_flash_updater
             // Idle disables the Program Flash button through its binding, so a second run cannot
             // start while this one works.
             _FlashUpdater.Idle = false;
+            _FlashUpdater.comPort = GetPortName();
+            _FlashUpdater.baudRate = GetBaudRate();
 
             _SerialPortProgrammer = new BackgroundWorker();
 
