@@ -175,9 +175,7 @@ namespace xtr_flash_updater
             UInt16[] old_block = GetOldBlock(sector, block_number);
             UInt16[] new_block = new UInt16[EepromInformation.GetSize(sector)];
             old_block.CopyTo(new_block, 1);
-            // The loop starts at the old length, not the old length plus one, so it also clears
-            // the last copied word. This only matters for how many words keep the copied data.
-            for (UInt16 i = (UInt16)old_block.Length; i != EepromInformation.GetSize(sector); ++i)
+            for (UInt16 i = (UInt16)(old_block.Length + 1); i != EepromInformation.GetSize(sector); ++i)
             {
                 new_block[i] = 0x00;
             }
