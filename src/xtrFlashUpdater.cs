@@ -433,10 +433,10 @@ namespace xtr_flash_updater
                 // Only the data characters are kept, dropping the 9-character header and the
                 // 2-character checksum.
                 record += elem.Substring(9, elem.Length - 11);
-                // Data is appended in whole hex pairs, so the length is always even and this is
-                // reached at 256 characters, i.e. 128 bytes. Only one chunk is cut per input
-                // record.
-                if (record.Length >= 255)
+                // Data is appended in whole hex pairs, so the length is always even. A 128-byte
+                // chunk (256 characters) is cut while one remains, so a gap filled with FF can
+                // give several chunks for one input record.
+                while (record.Length >= 256)
                 {
                     finalRecord = (record.Substring(0, 256));
                     // The offset is written as hex and then left-padded to four digits. For
@@ -1235,6 +1235,10 @@ namespace xtr_flash_updater
                 sp.NewLineForWrite = true;
                 bool verified = verifyFlash(reader, sp);
                 sp.NewLineForWrite = false;
+                if (!verified)
+                {
+                    throw new Exception("Flash verification failed");
+                }
 
             }
             else if (!NXP)
@@ -1243,7 +1247,10 @@ namespace xtr_flash_updater
                 {
                     eraseFlashAtmel(reader, sp);
                     programFlashAtmel(reader, sp);
-                    verifyFlash(reader, sp);
+                    if (!verifyFlash(reader, sp))
+                    {
+                        throw new Exception("Flash verification failed");
+                    }
                     startAtmelApplication(reader, sp);
                 }
                 else
