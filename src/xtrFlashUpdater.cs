@@ -1190,6 +1190,7 @@ namespace xtr_flash_updater
                         try
                         {
                             NXP = false;
+                            Atmel = false;
                             this.enterIAPModeSST(this.sp);
                             this.sp.Close();
                             // The SST bootloader is driven at 57600 baud. On failure the
