@@ -8,6 +8,7 @@ namespace xtr_flash_updater
     public class EepromWriter
     {
         private const string WriteCommand = @"DIAG:MEM:WRITE";
+        private const UInt16 WriteAttempts = 8;
 
         /// <summary>
         /// Instantiates a writer that writes using the provided serial port.
@@ -26,6 +27,7 @@ namespace xtr_flash_updater
         public void WriteWordAt(UInt16 address, UInt16 data)
         {
             bool failed = false;
+            UInt16 attempts = 0;
             // A reader on the same port does the verify read.
             EepromReader reader = new EepromReader(SerialPort);
             do
@@ -41,7 +43,13 @@ namespace xtr_flash_updater
                 {
                     failed = false;
                 }
-            } while(!failed);
+            } while(!failed && ++attempts != WriteAttempts);
+
+            // A word that never reads back, such as a protected cell, ends the writes.
+            if (!failed)
+            {
+                throw new SerialPortImproperDeviceResponseException();
+            }
         }
 
         /// <summary>

@@ -38,8 +38,10 @@ namespace xtr_flash_updater
             base.Handshake = handShake;
             base.ReadTimeout = readTimeout;
             base.WriteTimeout = writeTimeout;
-            // By default Write sends text with no CR added.
+            // By default Write sends text with no CR added. WriteLine ends lines with CR, even
+            // before the first read.
             NewLineForWrite = false;
+            NewLine = "\r";
         }
 
 
@@ -75,7 +77,8 @@ namespace xtr_flash_updater
         {
             try
             {
-                // base.WriteLine adds the current NewLine string, which the last read set to CR.
+                // base.WriteLine adds the current NewLine string, which the constructor and every
+                // read set to CR.
                 base.WriteLine(text);
             }
             catch (ArgumentNullException exception)

@@ -70,13 +70,13 @@ namespace xtr_flash_updater.Tests
         }
 
         /// <summary>
-        /// SCPI commands end in CR or LF; an Intel hex record may come without one, and ends after
-        /// the length its byte count gives.
+        /// SCPI commands end in CR, as on the unit; an Intel hex record may come without one, and
+        /// ends after the length its byte count gives.
         /// </summary>
         static string TakeCommand(ref string pending)
         {
-            pending = pending.TrimStart('\r', '\n');
-            int end = pending.IndexOfAny(new char[] { '\r', '\n' });
+            pending = pending.TrimStart('\r');
+            int end = pending.IndexOf('\r');
             if (pending.StartsWith(":") && pending.Length >= 3)
             {
                 end = 11 + 2 * int.Parse(pending.Substring(1, 2), NumberStyles.HexNumber);

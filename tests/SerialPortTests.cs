@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace xtr_flash_updater.Tests
@@ -45,7 +46,17 @@ namespace xtr_flash_updater.Tests
         }
 
         [Fact]
-        public void WriteWordAtWritesAgainUntilTheWordReadsBack()
+        public void SendSCPICommandEndsTheFirstCommandWithCarriageReturn()
+        {
+            using (PseudoTerminal unit = new PseudoTerminal(command => command + "\r"))
+            using (xtrSerialPort sp = Open(unit))
+            {
+                Assert.Equal("*IDN?", sp.sendSCPICommand("*IDN?"));
+            }
+        }
+
+        [Fact]
+        public async Task WriteWordAtWritesAgainUntilTheWordReadsBack()
         {
             Dictionary<int, int> memory = new Dictionary<int, int>();
             using (PseudoTerminal unit = new PseudoTerminal(Eeprom(memory, 1)))
@@ -54,6 +65,14 @@ namespace xtr_flash_updater.Tests
                 new EepromWriter(sp).WriteWordAt(0x110, 0x1234);
             }
             Assert.Equal(0x1234, memory[0x110]);
+
+            // A unit that never stores the word is given up on after eight writes.
+            using (PseudoTerminal unit = new PseudoTerminal(Eeprom(memory, int.MaxValue)))
+            using (xtrSerialPort sp = Open(unit))
+            {
+                await Assert.ThrowsAsync<SerialPortImproperDeviceResponseException>(() =>
+                    Task.Run(() => new EepromWriter(sp).WriteWordAt(0x120, 0x1234)).WaitAsync(TimeSpan.FromSeconds(30)));
+            }
         }
 
         [Fact]
