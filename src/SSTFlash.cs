@@ -76,13 +76,14 @@ namespace xtr_flash_updater
         /// </summary>
         private void processRecord(string hexRecord)
         {
-            // Intel hex record: length, 16-bit address, record type, data, checksum. The type and
-            // checksum are not checked here.
+            // Intel hex record: length, 16-bit address, record type, data, checksum. The checksum
+            // is not checked here.
             const string data_pattern = @":(?<length>[0-9a-fA-F]{2})(?<address>[0-9a-fA-F]{4})(?<operation>[0-9a-fA-F]{2})(?<data>[0-9a-fA-F]*)(?<checksum>[0-9a-fA-F]{2})$";
             Regex dataParser = new Regex(data_pattern);
             Match match = dataParser.Match(hexRecord);
-            // Lines that do not match are skipped without notice.
-            if (match.Success)
+            // Lines that do not match, and records other than data (type 00), are skipped without
+            // notice.
+            if (match.Success && match.Groups["operation"].Value == "00")
             {
                 // Only the 16-bit record address is used, so extended address records do not move
                 // later data.

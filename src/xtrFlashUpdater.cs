@@ -402,7 +402,7 @@ namespace xtr_flash_updater
             //pre-allocated after the first flash sector's worth of data
             //is read in.
             string[] result = (from line in reader.AsEnumerable().AsParallel()
-                               where intelHexRecordInfo.Length(line) != 0
+                               where intelHexRecordInfo.Length(line) != 0 && line.Substring(7, 2) == "00"
                                orderby intelHexRecordInfo.Address(line)
                                select line).ToArray<string>();
 
@@ -500,6 +500,8 @@ namespace xtr_flash_updater
             reader.BaseStream.Seek(0, SeekOrigin.Begin);
             //convert the flashfile into a usable structure
             var organizedFile = from line in reader.AsEnumerable().AsParallel()
+                                // Only data records (type 00) hold flash bytes.
+                                where line.Substring(7, 2) == "00"
                                 select new
                                 {
                                     Address = intelHexRecordInfo.Address(line),

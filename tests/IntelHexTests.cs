@@ -33,7 +33,9 @@ namespace xtr_flash_updater.Tests
         [Fact]
         public void SstProgramsOnlyTheSectorsTheFileFills()
         {
-            string file = ":04018400010203046D\r\n" +
+            // The extended linear address record holds no data for the flash.
+            string file = ":020000040000FA\r\n" +
+                          ":04018400010203046D\r\n" +
                           ":10008000101112131415161718191A1B1C1D1E1FF8\r\n" +
                           ":00000001FF\r\n";
             SSTFlash flash = new SSTFlash();
