@@ -584,7 +584,7 @@ namespace xtr_flash_updater
                 throw new NotSupportedException("This version of the hex file is not supported.");
             }
 
-            decimal version = decimal.Parse(temp_version);
+            decimal version = decimal.Parse(temp_version, System.Globalization.CultureInfo.InvariantCulture);
 
             return version;
         }
@@ -627,7 +627,7 @@ namespace xtr_flash_updater
             string tempVersion = match.Groups["version"].Value;
 
             // decimal.Parse throws if the captured text is not a number.
-            decimal version = decimal.Parse(tempVersion);
+            decimal version = decimal.Parse(tempVersion, System.Globalization.CultureInfo.InvariantCulture);
 
 
             if (version < minimumFlashVersionSupported)
@@ -685,7 +685,7 @@ namespace xtr_flash_updater
 
             string tempVersion = match.Groups["version"].Value;
 
-            decimal version = decimal.Parse(tempVersion);
+            decimal version = decimal.Parse(tempVersion, System.Globalization.CultureInfo.InvariantCulture);
 
 
             // Atmel units report firmware 4.00 or later. Anything lower is treated as another
@@ -837,9 +837,15 @@ namespace xtr_flash_updater
             //Send send preamble with ascii OK response and wait for response.
             Byte[] okResponse = { 0x4f, 0x4b }; //OK
 
-            // The preamble is repeated with no limit until exactly two bytes are waiting.
+            // The preamble is repeated until exactly two bytes are waiting, for at most 10 s, as
+            // sendCommandGetResponse waits.
+            DateTime deadline = DateTime.Now.AddSeconds(10);
             while (sp.BytesToRead != okResponse.Length)
             {
+                if (DateTime.Now > deadline)
+                {
+                    throw new SSTBootloaderProtocolException("Failed to get 'OK' reply");
+                }
                 sp.Write(sendPreamble, 0, sendPreamble.Length);
 
             }
@@ -899,9 +905,9 @@ namespace xtr_flash_updater
                     {
                         // Throws FormatException if the version is not numeric. Versions above
                         // 2.14 need no remapping.
-                        decimal d_version = Decimal.Parse(version);
+                        decimal d_version = Decimal.Parse(version, System.Globalization.CultureInfo.InvariantCulture);
                         //can decode the version information
-                        if (d_version > Decimal.Parse("2.14"))
+                        if (d_version > Decimal.Parse("2.14", System.Globalization.CultureInfo.InvariantCulture))
                         {
                             break;//no adjustments needed.
                         }
