@@ -129,8 +129,11 @@ namespace xtr_flash_updater
             OpenFileDialog dlg = new OpenFileDialog();
             dlg.DefaultExt = ".hex"; // Default file extension
             dlg.Filter = "Intel HEX Format File (.hex)|*.hex"; // Filter files by extension
-            // The current file path is used as the starting location of the dialog.
-            dlg.InitialDirectory = _FlashUpdater.hexFileName; // Set the intial directory to whatever is currently selected
+            // The current file's folder is used as the starting location of the dialog.
+            if (File.Exists(_FlashUpdater.hexFileName))
+            {
+                dlg.InitialDirectory = Path.GetDirectoryName(_FlashUpdater.hexFileName); // Set the intial directory to whatever is currently selected
+            }
 
             // Show open file dialog box
             Nullable<bool> result = dlg.ShowDialog();
