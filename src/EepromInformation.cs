@@ -19,9 +19,6 @@ namespace xtr_flash_updater
         const UInt16 LanBlockStartAddress = 0x160;
 
         const UInt16 UserBlockSize = 64;
-        /// <summary>
-        /// UserBlockNumber() below returns its own literal 4 and does not read this constant.
-        /// </summary>
         const UInt16 UserBlocks = 4;
         const UInt16 ConfigurationBlockSize = 16;
         const UInt16 CalibrationBlockSize = 32;
@@ -92,7 +89,7 @@ namespace xtr_flash_updater
 
         public static UInt16 UserBlockNumber()
         {
-            return 4;
+            return UserBlocks;
         }
     }
 }

@@ -34,7 +34,7 @@ namespace xtr_flash_updater
             UInt16[] data_array = new UInt16[block_length];
 
             UInt16 read_address = block_start_address;
-            for (UInt16 i = 0; i != block_length - 0; ++i)
+            for (UInt16 i = 0; i != block_length; ++i)
             {
                 data_array[i] = GetWordAt(read_address);
                 read_address += 1;

@@ -26,7 +26,7 @@ namespace xtr_flash_updater
         /// <param name="data">The bit pattern to write to the address.</param>
         public void WriteWordAt(UInt16 address, UInt16 data)
         {
-            bool failed = false;
+            bool verified = false;
             UInt16 attempts = 0;
             // A reader on the same port does the verify read.
             EepromReader reader = new EepromReader(SerialPort);
@@ -37,16 +37,16 @@ namespace xtr_flash_updater
                 System.Threading.Thread.Sleep(150);
                 if (reader.GetWordAt(address) == data)
                 {
-                    failed = true;
+                    verified = true;
                 }
                 else 
                 {
-                    failed = false;
+                    verified = false;
                 }
-            } while(!failed && ++attempts != WriteAttempts);
+            } while(!verified && ++attempts != WriteAttempts);
 
             // A word that never reads back, such as a protected cell, ends the writes.
-            if (!failed)
+            if (!verified)
             {
                 throw new SerialPortImproperDeviceResponseException();
             }
@@ -71,8 +71,7 @@ namespace xtr_flash_updater
         private string FormWriteCommand(UInt16 address, UInt16 data)
         {
             // Gives, for example, "DIAG:MEM:WRITE #h0110,#h1234".
-            string command = String.Format("{0} #h{1:X4},#h{2:X4}", WriteCommand, address, data);
-            return command;
+            return String.Format("{0} #h{1:X4},#h{2:X4}", WriteCommand, address, data);
         }
 
         private xtrSerialPort SerialPort { get; set; }
