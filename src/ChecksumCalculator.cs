@@ -17,7 +17,7 @@ namespace xtr_flash_updater
                 // sum is kept modulo 65536.
                 checksum += data_block[i + index];
             }
-            return (UInt16)(checksum & 0xFFFF);
+            return checksum;
         }
 
         public static byte CalcCrc(byte[] input, int len)

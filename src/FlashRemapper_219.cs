@@ -56,8 +56,7 @@ namespace xtr_flash_updater
         private UInt16[] GetUserBlock(UInt16 block_number)
         {
             // User block n starts at n times 21 words and is read as 20 words.
-            UInt16[] user_block = Reader.GetDataBlock((UInt16)((block_number * UserBlockSize)), (UInt16)(UserBlockSize - 1));
-            return user_block;
+            return Reader.GetDataBlock((UInt16)(block_number * UserBlockSize), UserBlockSize - 1);
         }
 
         private UInt16[] GetOldBlock(EepromSectors sector, UInt16 block_number = 0)
@@ -89,23 +88,22 @@ namespace xtr_flash_updater
 
         private UInt16[] GetConfigurationBlock()
         {
-            return Reader.GetDataBlock(ConfigurationStartAddress, (UInt16)(ConfigurationSize - 1));
+            return Reader.GetDataBlock(ConfigurationStartAddress, ConfigurationSize - 1);
         }
 
         private UInt16[] GetCalibrationBlock()
         {
-            UInt16[] old_calib = Reader.GetDataBlock(CalibrationStartAddress, CalibrationSize - 1);
-            return old_calib;
+            return Reader.GetDataBlock(CalibrationStartAddress, CalibrationSize - 1);
         }
 
         private UInt16[] GetImmutableBlock()
         {
-            return Reader.GetDataBlock(ImmutableStartAddress, (UInt16)(ImmutableSize - 1));
+            return Reader.GetDataBlock(ImmutableStartAddress, ImmutableSize - 1);
         }
 
         private UInt16[] GetLanBlock()
         {
-            return Reader.GetDataBlock(LanStartAddress, (UInt16)(LanSize - 1));
+            return Reader.GetDataBlock(LanStartAddress, LanSize - 1);
         }
 
         private UInt16[][] GetNewUserBlock()
@@ -187,11 +185,11 @@ namespace xtr_flash_updater
         /// Slot 0 receives the wrapped sum of every following word, so the block must be fully
         /// filled before this call.
         /// </summary>
-        private UInt16[] AddChecksumToBlock(UInt16[] old_block)
+        private UInt16[] AddChecksumToBlock(UInt16[] block)
         {
-            UInt16 checksum = ChecksumCalculator.GetChecksum(old_block, 1, (UInt16)(old_block.Length - 1));
-            old_block[0] = checksum;
-            return old_block;
+            UInt16 checksum = ChecksumCalculator.GetChecksum(block, 1, (UInt16)(block.Length - 1));
+            block[0] = checksum;
+            return block;
         }
 
         private UInt16[][] AllocateNewUserBlock()
