@@ -95,7 +95,7 @@ namespace xtr_flash_updater
                      {
                          if (args.Error != null)
                          {
-                             MessageBox.Show(args.Error.Message, "Programming Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); ;
+                             MessageBox.Show(args.Error.Message, "Programming Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                          }
                          else
                          {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.IO.Ports;
 
 
@@ -13,8 +12,7 @@ namespace xtr_flash_updater
         /// </summary>
         public static IEnumerable<string> GetPortNames()
         {
-            var ports = from port in SerialPort.GetPortNames() select port;
-            return ports;
+            return SerialPort.GetPortNames();
         }
     } 
 }

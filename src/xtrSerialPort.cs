@@ -97,8 +97,6 @@ namespace xtr_flash_updater
 
         public new void Write(string text)
         {
-            // This timeout value is never used.
-            TimeSpan timeout = TimeSpan.FromMilliseconds(100);
             if (NewLineForWrite)
                 text += "\r";
             
