@@ -425,10 +425,9 @@ namespace xtr_flash_updater
                 {
                     record = record + "FF";
                 }
-                current_address = elem.Substring(1, 2);
                 // Next expected address = this address + this record's byte count. For example,
                 // 0x0010 + 0x10 = 0x0020.
-                expected_address = (UInt16)(actual_address + UInt16.Parse(current_address, System.Globalization.NumberStyles.HexNumber));
+                expected_address = (UInt16)(actual_address + UInt16.Parse(elem.Substring(1, 2), System.Globalization.NumberStyles.HexNumber));
 
                 // Only the data characters are kept, dropping the 9-character header and the
                 // 2-character checksum.
@@ -442,7 +441,7 @@ namespace xtr_flash_updater
                     // The offset is written as hex and then left-padded to four digits. For
                     // example, 384 becomes "180" and then "0180".
                     start_address = current_address_int.ToString("X2");
-                    start_address = start_address.ToString().PadLeft(4, '0');
+                    start_address = start_address.PadLeft(4, '0');
                     // The new record header is length 0x80 (128 bytes), the chunk's address, and
                     // type 00 (data).
                     finalRecord = "80" + start_address + "00" + finalRecord;
@@ -469,7 +468,7 @@ namespace xtr_flash_updater
             if (record.Length > 0)
             {
                 start_address = current_address_int.ToString("X2");
-                start_address = start_address.ToString().PadLeft(4, '0');
+                start_address = start_address.PadLeft(4, '0');
                 // Two hex characters per byte. For example, 40 characters is 20 bytes, written as
                 // "14".
                 int string_length = record.Length / 2;
@@ -549,15 +548,11 @@ namespace xtr_flash_updater
         /// </summary>
         public string convertOldFormatToVersion(string extension)
         {
-            string convertedVersion;
-
-            uint digit = uint.Parse(@extension);
+            uint digit = uint.Parse(extension);
 
             // With a uint, an extension below 3 wraps around instead of going negative.
             digit = (2 * digit) - 5;
-            convertedVersion = String.Format("2.{0}", digit);
-
-            return convertedVersion;
+            return String.Format("2.{0}", digit);
         }
 
         public decimal getHexFileVersionNumber()
@@ -591,15 +586,14 @@ namespace xtr_flash_updater
 
         public void checkHexFileVersionRange(decimal version)
         {
-            if (version < 2.29M)
+            if (version < minimumFlashVersionSupported)
             {
-                throw new NotSupportedException(String.Format("Only hex file versions greater than or equal to {0} may be loaded.", 2.29M));
+                throw new NotSupportedException(String.Format("Only hex file versions greater than or equal to {0} may be loaded.", minimumFlashVersionSupported));
             }
         }
 
         private bool checkFirmwareVersion(xtrSerialPort sp)
         {
-            bool return_bool;
             TimeSpan timeout = TimeSpan.FromMilliseconds(500);
             // SCPI lines on this unit end in a carriage return only.
             sp.NewLine = "\r";
@@ -643,17 +637,7 @@ namespace xtr_flash_updater
             }
 
             // True only when the firmware reports exactly 2.29.
-            if (version == 2.29M)
-            {
-                return_bool = true;
-
-            }
-            else
-            {
-                return_bool = false;
-            }
-
-            return return_bool;
+            return version == 2.29M;
 
 
 
@@ -763,12 +747,12 @@ namespace xtr_flash_updater
             try
             {
                 string str;
-                byte[] ResetCommand = new byte[1];
+                byte[] reply = new byte[1];
                 sp.Write("U");
                 // Any exception, including a read timeout, is reported as false rather than
                 // thrown.
-                sp.Read(ResetCommand, 0, ResetCommand.Length);
-                str = System.Text.Encoding.UTF8.GetString(ResetCommand);
+                sp.Read(reply, 0, reply.Length);
+                str = System.Text.Encoding.UTF8.GetString(reply);
                 if (str.Contains("U"))
                 {
                     return true;
@@ -804,7 +788,6 @@ namespace xtr_flash_updater
             //Send the command, wait for the response, then compare the 
             //response with what is expected
             sp.Write(command, 0, command.Length);
-            timeout = 0;
             // The loop waits for exactly response.Length bytes, checking every 1 ms for at least
             // 10 s. More or fewer bytes keep it waiting until the timeout.
             while (sp.BytesToRead != response.Length)
