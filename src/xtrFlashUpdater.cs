@@ -427,7 +427,7 @@ namespace xtr_flash_updater
                 }
                 // Next expected address = this address + this record's byte count. For example,
                 // 0x0010 + 0x10 = 0x0020.
-                expected_address = (UInt16)(actual_address + UInt16.Parse(elem.Substring(1, 2), System.Globalization.NumberStyles.HexNumber));
+                expected_address = (UInt16)(actual_address + intelHexRecordInfo.Length(elem));
 
                 // Only the data characters are kept, dropping the 9-character header and the
                 // 2-character checksum.
